@@ -300,7 +300,7 @@ public partial class Dashboard : Window {
     async Task SetSession(LoginSession value) {
         if (session?.SelectionMode != value.SelectionMode) autoFailed = false;
         var saved = await bridge.Call("accountSave",
-            body: JsonSerializer.SerializeToUtf8Bytes(value, AccountStorage));
+            payload: JsonSerializer.SerializeToUtf8Bytes(value, AccountStorage));
         session = value;
         SetChoices(currentServers, value.UseFile ? Guid.Empty : value.SelectedServer);
         UpdateAccountControls();
@@ -854,7 +854,7 @@ public partial class Dashboard : Window {
                 if (attemptFingerprint is null && !session!.Automatic)
                     attemptFingerprint = (await bridge.Call("managedCheck",
                         owner: OwnerKey(),
-                        node: server.ToString("D"))).Payload;
+                        server: server.ToString("D"))).Payload;
                 await profiles.Forget(OwnerKey()!, server);
                 if (triedRecovery) {
                     attemptServer = null;
@@ -982,6 +982,95 @@ public partial class Dashboard : Window {
         ServiceError.Text = message;
         ServiceError.Visibility = message.Length == 0
             ? Visibility.Collapsed : Visibility.Visible;
+    }
+    /// <summary>
+    /// The one place where failures reach the user: inline in the window for account work, in a
+    /// message box otherwise. An ended session signs out, and a lost core makes the window
+    /// unavailable.
+    /// </summary>
+    async Task Guard(Func<Task> action, bool inline) {
+        string message;
+        try {
+            await action();
+            if (inline) ShowAccountError("");
+            return;
+        } catch (AccountProblem problem) {
+            message = problem.Message;
+            if (problem.Code == "account_unauthorized" && session is not null) {
+                try {
+                    await ForgetSession();
+                } catch (CoreIssue issue) {
+                    message = issue.Text;
+                }
+            }
+        } catch (CoreIssue issue) when (issue.Message == "bridge" && !closing) {
+            if (!helperLost) Unavailable();
+            return;
+        } catch (CoreIssue issue) {
+            message = issue.Text;
+        } catch (HttpRequestException) {
+            message = "Сервис аккаунта недоступен. Проверьте подключение к сети.";
+        } catch (TimeoutException) {
+            message = "Сервис аккаунта не ответил вовремя. Повторите попытку позже.";
+        }
+        if (closing) return;
+        if (inline) ShowAccountError(message);
+        else Dialogs.Warn(this, message);
+    }
+    /// <summary>
+    /// Saves ahead the keys of the servers that automatic choice may use and of the selected
+    /// server, so that connecting needs no download. It stops quietly at the first failure, since
+    /// connecting fetches a missing key itself.
+    /// </summary>
+    async Task PrepareCatalog(LoginSession login, Guid sub, VpnServer[] servers,
+        CancellationTokenSource source) {
+        try {
+            foreach (var node in servers.Where(node =>
+                         node.AutomaticCandidate || node.Id == login.SelectedServer))
+                await profiles.Ensure(Api, login, sub, node.Id, source.Token);
+        } catch (Exception issue) when (issue is AccountProblem or CoreIssue
+            or HttpRequestException or TimeoutException or OperationCanceledException) {
+        } finally {
+            if (ReferenceEquals(catalogFetch, source)) catalogFetch = null;
+            source.Dispose();
+        }
+    }
+    /// <summary>
+    /// Lets the core choose among the catalogue's candidates that have a saved key: it probes
+    /// them and connects to the one that answers first. The primary button cancels the request
+    /// meanwhile. No candidate leaves the retry and the manual choice.
+    /// </summary>
+    async Task ConnectAutomatic() {
+        if (session is null || subscription is not { } sub) return;
+        session.CheckSavedAccess(account);
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(Ct);
+        automaticRequest = request;
+        autoFailed = autoOnline = triedRecovery = false;
+        attemptFingerprint = null;
+        var owner = SubscriptionProfiles.Owner(session, sub);
+        try {
+            autoProgress = "Проверяем серверы…";
+            Apply(state);
+            var eligible = await profiles.Eligible(owner, currentServers, request.Token);
+            autoProgress = "Выбираем сервер…";
+            Apply(state);
+            var chosen = await profiles.Probe(owner, eligible, request.Token);
+            attemptServer = chosen.Id;
+            autoProgress = chosen.Name;
+            Apply(state);
+            attemptFingerprint = await profiles.Connect(owner, chosen.Id, null, request.Token, chosen.Name);
+        } catch (CoreIssue issue) when (issue.Message == "no_candidate") {
+            attemptServer = null;
+            autoFailed = true;
+            throw;
+        } catch (OperationCanceledException) when (request.IsCancellationRequested) {
+            attemptServer = null;
+            if (!closing) await StopTunnel();
+        } finally {
+            automaticRequest = null;
+            autoProgress = "";
+            if (!closing && !helperLost) Apply(state);
+        }
     }
     /// <summary>
     /// While an automatic request runs, the button only cancels it. An automatic connect goes

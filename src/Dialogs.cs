@@ -386,7 +386,7 @@ internal static class Dialogs
                     originalPending = false;
                     // The preview call sends the file, the chosen PEM path, the trimmed endpoint
                     // and the trimmed DNS text, so the core checks exactly what will be imported.
-                    var preview = (await bridge.Call("preview", file: file, pem: pem,
+                    var preview = (await bridge.Call("preview", path: file, pem: pem,
                         endpoint: endpoint?.Text.Trim(), dns: dns.Text.Trim())).Preview;
                     // A missing preview, or one still needing an endpoint or PEM, is turned into a
                     // CoreIssue so it lands in the same error label as failures from the core.

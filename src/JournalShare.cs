@@ -1,6 +1,6 @@
 /*
  * Saves the diagnostic journal through a save dialog that hands the chosen path to the core's
- * "export" call, and wires a window to the system share sheet. Source binds a per-window
+ * "export" call, and shares a journal exported to a temporary file through the system share sheet. Source binds a per-window
  * DataTransferManager obtained through COM interop, remembers the last file passed to Show, and
  * hands that file over when the system raises DataRequested.
  */
@@ -43,6 +43,18 @@ internal static class JournalShare
         {
             await core.Call("export", dialog.FileName);
         }
+    }
+
+    /// <summary>
+    /// Exports the journal through the core to a file in the temporary folder and offers that file
+    /// through the window's share sheet.
+    /// </summary>
+    public static async Task Open(Window owner, CoreBridge core)
+    {
+        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"Aldemex-{DateTime.Now:yyyy-MM-dd-HHmmss}.jsonl");
+        await core.Call("export", path);
+        var file = await WinRtStorage.StorageFile.GetFileFromPathAsync(path);
+        Sources.GetValue(owner, window => new Source(window)).Show(file);
     }
 
     private sealed class Source

@@ -126,7 +126,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
 
     public async Task<VpnServer[]> Eligible(string owner, VpnServer[] servers, CancellationToken ct)
     {
-        var reply = await bridge.Call("managedEligible", owner: owner, request: Candidates(servers), cancel: ct);
+        var reply = await bridge.Call("managedEligible", owner: owner, payload: Candidates(servers), ct: ct);
         // A missing payload is a bridge error, while a JSON null becomes an empty allow-list.
         var allowed = JsonSerializer.Deserialize<Guid[]>(reply.Payload ?? throw new CoreIssue("bridge")) ?? [];
         // Filtering keeps the order of the input servers.
@@ -142,7 +142,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
         limit.CancelAfter(TimeSpan.FromSeconds(1));
         try
         {
-            var reply = await bridge.Call("managedProbe", owner: owner, request: Candidates(servers), cancel: limit.Token);
+            var reply = await bridge.Call("managedProbe", owner: owner, payload: Candidates(servers), ct: limit.Token);
             ct.ThrowIfCancellationRequested();
             // A winner is accepted only if it arrived within a second, is exactly 36 bytes of a
             // hyphenated GUID, and matches an automatic candidate; anything else falls through to
@@ -190,7 +190,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
             var reply = autoName is null
                 ? await bridge.Call("managedConnect", owner: owner, server: id)
                 : await bridge.Call("managedAutoConnect", owner: owner, server: id,
-                    request: Encoding.UTF8.GetBytes(autoName), cancel: ct);
+                    payload: Encoding.UTF8.GetBytes(autoName), ct: ct);
             return reply.Payload ?? throw new CoreIssue("bridge");
         }
     }
@@ -238,7 +238,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
             try
             {
                 ct.ThrowIfCancellationRequested();
-                await bridge.Call("managedSave", owner: owner, server: id, request: raw);
+                await bridge.Call("managedSave", owner: owner, server: id, payload: raw);
             }
             finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(raw); }
         }
