@@ -153,7 +153,7 @@ public sealed class JobTests
             File.WriteAllText(pem, new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=exit", key,
                 System.Security.Cryptography.HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).ExportCertificatePem());
         preview = (await host.Bridge.Call("preview", file, pem, "127.0.0.1:8443", "10.0.0.1, 10.0.0.53")).Preview!;
-        Assert.Equal(["10.0.0.1", "10.0.0.53"], preview.Dns);
+        Assert.Equal(["10.0.0.1", "10.0.0.53"], preview.Dns!);
         await host.Bridge.Call("import");
         await host.Bridge.Call("consent");
         await host.Bridge.Call("connect");
