@@ -98,8 +98,8 @@ internal sealed class CoreBridge
     /// </summary>
     private readonly ConcurrentDictionary<long, TaskCompletionSource<Reply>> pending = new();
     /// <summary>
-    /// Lets one writer in at a time, so two requests, or a request and StopAsync closing input,
-    /// cannot interleave on standard input.
+    /// Lets one writer in at a time, so two requests, or a request and StopAsync or the reader
+    /// closing input, cannot interleave on standard input.
     /// </summary>
     private readonly SemaphoreSlim writer = new(1);
     // Не больше 32 одновременных записей диагностики; лишние отбрасываются.
@@ -293,9 +293,12 @@ internal sealed class CoreBridge
             // Set before waiters are failed, so Call's second check rejects any request that
             // reaches the writer after this point.
             ended = true;
-            // Closing input sends the core end of input, the same signal StopAsync uses.
+            // Closing input sends the core end of input, the same signal StopAsync uses, and takes
+            // the writer lock as StopAsync does, so a line being written fails as bridge.
+            await writer.WaitAsync().ConfigureAwait(false);
             try { child.StandardInput.Close(); }
             catch (Exception e) when (e is IOException or InvalidOperationException) { }
+            finally { writer.Release(); }
             // Every request still waiting fails with the bridge code instead of hanging.
             foreach (var waiter in pending.Values)
                 waiter.TrySetException(new CoreIssue("bridge"));

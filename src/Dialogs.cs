@@ -403,8 +403,9 @@ internal static class Dialogs
                     return;
                 await bridge.Call("import");
                 // Reached only after a successful import, so Import returns true only when the
-                // profile was saved.
-                window.DialogResult = true;
+                // profile was saved; a window closed during the import gets no result.
+                if (window.IsVisible)
+                    window.DialogResult = true;
             }
             catch (CoreIssue issue)
             {
