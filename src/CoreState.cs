@@ -91,14 +91,14 @@ public sealed record SetupIssue(string Stage, string Family, uint WindowsError =
     {
         // Unlike CarrierIssue, any family other than "ipv6", even an empty one, is reported as
         // IPv4.
-        var work = Family == "ipv6" ? "IPv6" : "IPv4";
+        var version = Family == "ipv6" ? "IPv6" : "IPv4";
         string what = Stage switch
         {
-            "interface_wait" => $"получить параметры {work} для VPN-адаптера",
-            "interface_set" => $"применить параметры {work} к VPN-адаптеру",
-            "address_add" => $"назначить VPN-адаптеру адрес {work}",
-            "dns_set" => $"задать DNS для {work} на VPN-адаптере",
-            "route_add" => $"добавить маршрут {work} через VPN-адаптер",
+            "interface_wait" => $"получить параметры {version} для VPN-адаптера",
+            "interface_set" => $"применить параметры {version} к VPN-адаптеру",
+            "address_add" => $"назначить VPN-адаптеру адрес {version}",
+            "dns_set" => $"задать DNS для {version} на VPN-адаптере",
+            "route_add" => $"добавить маршрут {version} через VPN-адаптер",
             _ => "настроить VPN-адаптер",
         };
         // An error code of 0 means no code and is left out of the sentence.

@@ -125,19 +125,19 @@ public sealed class VpnActionButton : Button
         if (confirmed && previous is not null && status is not null)
         {
             previous.Text = oldStatus;
-            var out_ = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(280)) { FillBehavior = FillBehavior.Stop };
+            var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(280)) { FillBehavior = FillBehavior.Stop };
             var outgoing = previous;
             // Clears the old caption once its 280 ms fade ends.
-            out_.Completed += (_, _) => outgoing.Text = "";
-            previous.BeginAnimation(OpacityProperty, out_);
+            fadeOut.Completed += (_, _) => outgoing.Text = "";
+            previous.BeginAnimation(OpacityProperty, fadeOut);
             // Held at 0 so the caption stays hidden through the 75 ms start delay.
             status.Opacity = 0;
-            var in_ = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(365)) { BeginTime = TimeSpan.FromMilliseconds(75), FillBehavior = FillBehavior.Stop };
+            var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(365)) { BeginTime = TimeSpan.FromMilliseconds(75), FillBehavior = FillBehavior.Stop };
             var title = status;
             // With FillBehavior.Stop the opacity would fall back to the local 0, so it is set to 1
             // explicitly.
-            in_.Completed += (_, _) => title.Opacity = 1;
-            status.BeginAnimation(OpacityProperty, in_);
+            fadeIn.Completed += (_, _) => title.Opacity = 1;
+            status.BeginAnimation(OpacityProperty, fadeIn);
         }
         else if (!confirmed)
         {
