@@ -164,7 +164,7 @@ internal sealed class AccountRequestTrace
 
             // Replaces any earlier snapshot; publishing one finished record through Volatile lets
             // Emit read all four values together from another thread.
-            Volatile.Write(ref trace!.certificate, new CertificateCheck(
+            Volatile.Write(ref trace.certificate, new CertificateCheck(
                 (int)errors, chainStatus, notBefore, notAfter));
         }
 

@@ -55,7 +55,7 @@ public partial class Dashboard : Window {
     /// Holds the last core state passed to `Apply`. It starts in the offline phase so controls can
     /// be computed before the first status reply arrives.
     /// </summary>
-    CoreState state = new(false, false, "offline", "", -2, null, "", null, null, null);
+    CoreState state = new();
     LoginSession? session;
     AccountInfo? account;
     Guid? subscription;
@@ -299,7 +299,7 @@ public partial class Dashboard : Window {
     /// </summary>
     async Task SetSession(LoginSession value) {
         if (session?.SelectionMode != value.SelectionMode) autoFailed = false;
-        var saved = await bridge.Call("accountSave",
+        await bridge.Call("accountSave",
             payload: JsonSerializer.SerializeToUtf8Bytes(value, AccountStorage));
         session = value;
         SetChoices(currentServers, value.UseFile ? Guid.Empty : value.SelectedServer);
@@ -377,7 +377,7 @@ public partial class Dashboard : Window {
             if (loginViaTelegram is not { } telegram) return;
             if (!telegram && !(MailAddress.TryCreate(identity, out var mailAddress)
                 && mailAddress.Address == identity)) throw new AccountProblem
-                    ("Введите адрес электронной почты.", "", 0, null);
+                    ("Введите адрес электронной почты.");
             // The first code request asks for consent, records it with the core and restores any
             // saved account. If that restore signs the user in, no code is requested.
             if (!state.Consent) {
@@ -404,7 +404,7 @@ public partial class Dashboard : Window {
         if (codeIdentity is null || codeIdentity != Identity.Text.Trim()
             || Code.Text.Trim().Length == 0)
             throw new AccountProblem
-                ("Проверьте получателя и введите код из сообщения.", "", 0, null);
+                ("Проверьте получателя и введите код из сообщения.");
         var value = await Api.Login(codeTelegram, codeIdentity, Code.Text.Trim(),
             Ct, codeRegistration);
         await SetSession(value);
@@ -437,8 +437,8 @@ public partial class Dashboard : Window {
         try {
             Process.Start(new ProcessStartInfo(response.AbsoluteUri)
                 { UseShellExecute = true });
-        } catch (System.ComponentModel.Win32Exception) {
-            throw new AccountProblem("Не удалось открыть браузер для оплаты.", "", 0, null);
+        } catch (Win32Exception) {
+            throw new AccountProblem("Не удалось открыть браузер для оплаты.");
         }
         AccountNotice.Text = "После возврата из браузера баланс обновится. "
                            + "Платёж также можно проверить кнопкой «Обновить».";
@@ -502,7 +502,7 @@ public partial class Dashboard : Window {
         request?.ThrowIfCancellationRequested();
         if (session?.Token != login.Token) throw new CoreIssue("cancelled");
         if (me.UserId != login.UserId) throw new AccountProblem
-            ("Учётная запись изменилась. Войдите заново.", "account_unauthorized", 0, null);
+            ("Учётная запись изменилась. Войдите заново.", "account_unauthorized");
         await ApplyBalance(me);
     }
     /// <summary>
@@ -621,7 +621,7 @@ public partial class Dashboard : Window {
         LoginSession login, CancellationToken token, Func<Func<Task>, Task> commit) {
         var me = await Api.Me(login.Token, token);
         if (me.UserId != login.UserId) throw new AccountProblem
-            ("Учётная запись изменилась. Войдите заново.", "account_unauthorized", 0, null);
+            ("Учётная запись изменилась. Войдите заново.", "account_unauthorized");
         await commit(() => ApplyBalance(me, token));
         if (me.Balance > 0) {
             var sub = await Api.SubscriptionId(login.Token, token);
@@ -739,11 +739,11 @@ public partial class Dashboard : Window {
         }
         if (subscription is null || session.SelectedServer is not { } server
             || currentServers.All(node => node.Id != server))
-            throw new AccountProblem("Обновите список и выберите сервер.", "", 0, null);
+            throw new AccountProblem("Обновите список и выберите сервер.");
         attemptServer = server;
         var owner = OwnerKey();
         try {
-            attemptFingerprint = await profiles.Connect(owner, server, null, Ct, null);
+            attemptFingerprint = await profiles.Connect(owner, server, null, Ct);
         } catch (CoreIssue issue) when (issue.Message is
             "missing_profile" or "invalid_profile") {
             backgroundSync?.Cancel();
@@ -753,16 +753,16 @@ public partial class Dashboard : Window {
             if (subscription != current) {
                 await RefreshCatalog(current);
                 throw new AccountProblem
-                    ("Подписка изменилась. Выберите сервер из обновлённого каталога.", "", 0, null);
+                    ("Подписка изменилась. Выберите сервер из обновлённого каталога.");
             }
             await EnsureProfile(server, subscription.Value);
-            attemptFingerprint = await profiles.Connect(owner, server, null, Ct, null);
+            attemptFingerprint = await profiles.Connect(owner, server, null, Ct);
         }
     }
     /// <summary>
     /// `subscription!.Value` throws when no subscription is set, so callers check it first.
     /// </summary>
-    string? OwnerKey() => SubscriptionProfiles.Owner(session!, subscription!.Value);
+    string OwnerKey() => SubscriptionProfiles.Owner(session!, subscription!.Value);
     /// <summary>
     /// Never matches in file mode. In automatic mode the id must be the current attempt and a
     /// candidate in the current catalog; in manual mode it must be the selected server.
@@ -780,7 +780,7 @@ public partial class Dashboard : Window {
         if (session is null || account is not { Balance: > 0 }
             || subscription != sub || !MatchesSelection(server))
             throw new AccountProblem
-                ("Подписка изменилась. Выберите сервер из обновлённого каталога.", "", 0, null);
+                ("Подписка изменилась. Выберите сервер из обновлённого каталога.");
         try {
             await profiles.Ensure(Api, session, sub, server, Ct, force);
         } catch (AccountProblem problem) when (problem is { Code: "subscription_changed" }
@@ -855,11 +855,11 @@ public partial class Dashboard : Window {
                     attemptFingerprint = (await bridge.Call("managedCheck",
                         owner: OwnerKey(),
                         server: server.ToString("D"))).Payload;
-                await profiles.Forget(OwnerKey()!, server);
+                await profiles.Forget(OwnerKey(), server);
                 if (triedRecovery) {
                     attemptServer = null;
                     throw new AccountProblem
-                        ("Сервер отклонил обновлённый ключ. Проверьте подписку.", "", 0, null);
+                        ("Сервер отклонил обновлённый ключ. Проверьте подписку.");
                 }
                 triedRecovery = true;
                 backgroundSync?.Cancel();
@@ -871,10 +871,10 @@ public partial class Dashboard : Window {
                     return;
                 }
                 await EnsureProfile(server, sub);
-                var node = session.Automatic ? (await profiles.Probe(OwnerKey()!,
+                var node = session.Automatic ? (await profiles.Probe(OwnerKey(),
                     new[] { currentServers.Single(item => item.Id == server) }, Ct)).Name : null;
                 if (session.Automatic) autoOnline = false;
-                attemptFingerprint = await profiles.Connect(OwnerKey()!, server, attemptFingerprint, Ct, node);
+                attemptFingerprint = await profiles.Connect(OwnerKey(), server, attemptFingerprint, Ct, node);
                 reconnected = true;
             }, AccountSchedule.Queued);
         } finally {

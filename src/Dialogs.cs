@@ -493,8 +493,7 @@ internal static class Dialogs
         }
         Show(reply.Lines);
 
-        Button refresh = null!;
-        refresh = new Button { Content = "Обновить", Margin = new Thickness(0, 0, 6, 0) };
+        var refresh = new Button { Content = "Обновить", Margin = new Thickness(0, 0, 6, 0) };
         // Disabling the button during the fetch prevents overlapping journal requests, and the
         // finally block always re-enables it.
         refresh.Click += async (_, _) =>

@@ -52,7 +52,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
         {
             return [];
         }
-        return [new VpnServer(selection, "Сохранённый сервер", "Aldemex-Connect", null, null)];
+        return [new VpnServer(selection, "Сохранённый сервер", "Aldemex-Connect")];
     }
 
     public async Task NotifyCatalogUnavailable(LoginSession session, Guid sub, VpnServer[] choices,
@@ -176,7 +176,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
             if (raw is null || System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(raw, rejected))
             {
                 await bridge.Call("managedForget", owner: owner, server: id);
-                throw new AccountProblem("Сервер повторно выдал отклонённый профиль. Проверьте подписку.", "", 0, null);
+                throw new AccountProblem("Сервер повторно выдал отклонённый профиль. Проверьте подписку.");
             }
             return await Connect();
         }
@@ -228,7 +228,7 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
             {
                 await bridge.Call("managedForget", owner: owner, server: id);
                 var account = await api.Me(session.Token, ct);
-                if (account.UserId != session.UserId) throw new AccountProblem("Сессия изменилась.", "account_unauthorized", 0, null);
+                if (account.UserId != session.UserId) throw new AccountProblem("Сессия изменилась.", "account_unauthorized");
                 if (account.Balance <= 0) throw new AccountProblem("Для подключения пополните баланс.", "balance_nonpositive", 0, null, account);
                 if (await api.SubscriptionId(session.Token, ct) != subscription) throw Changed();
                 raw = await api.Profile(subscription, server, ct);
@@ -247,5 +247,5 @@ internal sealed class SubscriptionProfiles(CoreBridge bridge)
 
     private static AccountProblem Changed() => new(
         "Подписка изменилась. Выберите сервер из обновлённого каталога.",
-        "subscription_changed", 0, null);
+        "subscription_changed");
 }
